@@ -114,8 +114,8 @@ namespace UnityEngine
 
         public struct MinMaxCurve
         {
-            public float constantMin, constantMax;
-            public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve { constantMin = constant, constantMax = constant };
+            public float constantMax;
+            public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve { constantMax = constant };
         }
     }
 }
