@@ -8,16 +8,12 @@ namespace SWAS.Tests
     /// <summary>What the key leaves behind: jobs 11, 12, 13 and 14.</summary>
     public class EffectsTests : SceneTest
     {
-        SWAS_Pierce KeyPrefab => P.KeyProjectile.GetComponent<SWAS_Pierce>();
-
-        BallisticProjectile FireKey() => SpawnGun() is var gun ? gun.Fire(Chambers(gun)[1]) : null;
-
         [Fact]
         public void Job11_ImprintSitsOnTheTargetAndCoolsAndFadesOverItsLifetime()
         {
             KeyPrefab.MaxPierces = 0;
             KeyPrefab.ImprintLifetime = 2f;
-            FireKey();
+            FireKey(SpawnGun());
             Play(0.2f);
             SWAS_KeyholeImprint imprint = Object.FindObjectsOfType<SWAS_KeyholeImprint>().Single();
             Assert.Equal(2.94f, imprint.transform.position.z, 3);
@@ -37,11 +33,11 @@ namespace SWAS.Tests
         public void ImprintRules()
         {
             // Entry imprints on the target and both walls; with ImprintOnExit, exit ones too.
-            FireKey();
+            FireKey(SpawnGun());
             Play(0.5f);
             Assert.Equal(3, Object.FindObjectsOfType<SWAS_KeyholeImprint>().Length);
             KeyPrefab.ImprintOnExit = true;
-            FireKey();
+            FireKey(SpawnGun());
             Play(0.5f);
             Assert.Equal(9, Object.FindObjectsOfType<SWAS_KeyholeImprint>().Length);
 
@@ -58,12 +54,12 @@ namespace SWAS.Tests
             P.Target.transform.localScale = new Vector3(1f, 2f, 1f);
             KeyPrefab.MaxPierces = 0;
             KeyPrefab.ImprintOnExit = false;
-            FireKey();
+            FireKey(SpawnGun());
             Play(0.2f);
             Assert.Null(Object.FindObjectsOfType<SWAS_KeyholeImprint>().Last().transform.parent);
             KeyPrefab.ImprintMaterial = null;
             int before = Object.FindObjectsOfType<SWAS_KeyholeImprint>().Length;
-            FireKey();
+            FireKey(SpawnGun());
             Play(0.2f);
             Assert.Equal(before, Object.FindObjectsOfType<SWAS_KeyholeImprint>().Length);
             Assert.Null(SWAS_KeyholeImprint.Spawn(null, 0.1f, 8f, Vector3.zero, Vector3.up, Vector3.forward, null));
@@ -73,7 +69,7 @@ namespace SWAS.Tests
         public void Job12_TrailAndParticlesAreHandedOverWhenTheKeyLands()
         {
             KeyPrefab.MaxPierces = 0;
-            BallisticProjectile key = FireKey();
+            BallisticProjectile key = FireKey(SpawnGun());
             TrailRenderer trail = Object.FindObjectsOfType<TrailRenderer>().Single();
             ParticleSystem sparks = Object.FindObjectsOfType<ParticleSystem>().Single();
             SWAS_TrailJitter jitter = trail.GetComponent<SWAS_TrailJitter>();
@@ -98,13 +94,13 @@ namespace SWAS.Tests
         {
             // Without an enabled SWAS_Pierce, a key that stopped moving has landed.
             KeyPrefab.enabled = false;
-            FireKey();
+            FireKey(SpawnGun());
             Play(0.3f);
             Assert.False(Object.FindObjectsOfType<ParticleSystem>().Single().isEmitting);
             KeyPrefab.enabled = true;
 
             // A key destroyed in flight still hands over.
-            BallisticProjectile key = FireKey();
+            BallisticProjectile key = FireKey(SpawnGun());
             ParticleSystem sparks = Object.FindObjectsOfType<ParticleSystem>().Last();
             Engine.Step(Frame);
             Object.Destroy(key.gameObject);
@@ -112,7 +108,7 @@ namespace SWAS.Tests
             Assert.False(sparks.isEmitting);
 
             // When the application quits, nothing is handed over.
-            FireKey();
+            FireKey(SpawnGun());
             sparks = Object.FindObjectsOfType<ParticleSystem>().Last();
             Engine.Step(Frame);
             try

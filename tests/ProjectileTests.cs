@@ -9,10 +9,6 @@ namespace SWAS.Tests
     /// <summary>The key projectile and what it leaves behind: jobs 3, 4, 10, 11, 12, 13 and 14.</summary>
     public class ProjectileTests : SceneTest
     {
-        SWAS_Pierce KeyPrefab => P.KeyProjectile.GetComponent<SWAS_Pierce>();
-
-        SWAS_Pierce FireKey(SWAS_TacticalRevolver gun) => gun.Fire(Chambers(gun)[1]).GetComponent<SWAS_Pierce>();
-
         [Fact]
         public void Job3_ShieldHidesNearbyGunsFromRaycastsForFramesAndTime()
         {
@@ -84,7 +80,7 @@ namespace SWAS.Tests
         {
             KeyPrefab.DamageRetained = 0.5f;
             SWAS_TacticalRevolver gun = SpawnGun();
-            SWAS_Pierce key = FireKey(gun);
+            SWAS_Pierce key = FireKey(gun).GetComponent<SWAS_Pierce>();
             BallisticProjectile bp = key.GetComponent<BallisticProjectile>();
             float mass = bp.Mass, drag = bp.AirDragMultiplier;
             Play(0.04f);
@@ -101,7 +97,7 @@ namespace SWAS.Tests
 
         SWAS_Pierce Shoot()
         {
-            SWAS_Pierce key = FireKey(SpawnGun());
+            SWAS_Pierce key = FireKey(SpawnGun()).GetComponent<SWAS_Pierce>();
             Play(0.5f);
             return key;
         }

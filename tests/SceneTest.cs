@@ -33,6 +33,12 @@ namespace SWAS.Tests
             return gun;
         }
 
+        /// <summary>The start's key projectile prefab's SWAS_Pierce; a test sets it before firing.</summary>
+        protected SWAS_Pierce KeyPrefab => P.KeyProjectile.GetComponent<SWAS_Pierce>();
+
+        /// <summary>Fires the key round in the first chamber of the firing order.</summary>
+        protected static BallisticProjectile FireKey(FVRFireArm gun) => gun.Fire(Chambers(gun)[1]);
+
         protected static FVRFireArmChamber[] Chambers(Component gun) => gun.GetComponentsInChildren<FVRFireArmChamber>(true);
 
         /// <summary>One character a chamber in hierarchy order: '.' empty, 'L' loaded, 'S' spent.</summary>
