@@ -16,6 +16,7 @@ namespace UnityEngine
         static readonly List<Coroutine> _coroutines = new List<Coroutine>();
         static readonly List<(Object obj, float due)> _destroys = new List<(Object, float)>();
         static readonly Dictionary<(Type, string), MethodInfo> _methods = new Dictionary<(Type, string), MethodInfo>();
+        static readonly Dictionary<Type, int> _order = new Dictionary<Type, int>();
 
         /// <summary>One frame: Start, FixedUpdate, Update, coroutines, LateUpdate, then the Destroys that are due.</summary>
         public static void Step(float deltaTime)
@@ -23,20 +24,22 @@ namespace UnityEngine
             Time.frameCount++;
             Time.deltaTime = deltaTime;
             Time.time += deltaTime;
-            foreach (MonoBehaviour b in Ordered())
+            // One ordering serves the whole frame: behaviours created during it are not started until the next.
+            List<MonoBehaviour> behaviours = Ordered();
+            foreach (MonoBehaviour b in behaviours)
             {
                 if (!b.live || b.started) continue;
                 b.started = true;
                 if (Call(b, "Start") is IEnumerator routine) StartCoroutine(b, routine);
             }
-            Run("FixedUpdate");
-            Run("Update");
+            Run(behaviours, "FixedUpdate");
+            Run(behaviours, "Update");
             foreach (Coroutine c in _coroutines.ToArray())
             {
                 if (c.frame == Time.frameCount) continue;
                 if (c.owner.destroyed || !c.owner.gameObject.activeInHierarchy || !Resume(c)) _coroutines.Remove(c);
             }
-            Run("LateUpdate");
+            Run(behaviours, "LateUpdate");
             var due = _destroys.Where(d => d.due <= Time.time).ToList();
             _destroys.RemoveAll(d => d.due <= Time.time);
             foreach (var d in due) DestroyNow(d.obj);
@@ -58,12 +61,18 @@ namespace UnityEngine
         }
 
         static List<MonoBehaviour> Ordered() => Components.OfType<MonoBehaviour>()
-            .OrderBy(b => b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0)
-            .ThenBy(b => b.GetInstanceID()).ToList();
+            .OrderBy(b => ExecutionOrder(b.GetType())).ThenBy(b => b.GetInstanceID()).ToList();
 
-        static void Run(string message)
+        static int ExecutionOrder(Type type)
         {
-            foreach (MonoBehaviour b in Ordered()) if (b.live && b.started) Call(b, message);
+            if (!_order.TryGetValue(type, out int order))
+                _order[type] = order = type.GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+            return order;
+        }
+
+        static void Run(List<MonoBehaviour> behaviours, string message)
+        {
+            foreach (MonoBehaviour b in behaviours) if (b.live && b.started) Call(b, message);
         }
 
         static object Call(MonoBehaviour b, string message)
