@@ -81,6 +81,7 @@ public class SWAS_KeyCollisionFilter : MonoBehaviour
     private float _shieldUntilTime;
     private FVRPhysicalObject _phys;
     private Rigidbody _rb;
+    private bool _gravityOff;
     private float _nextDespawnCheck;
     /// <summary>
     /// Shared by every gun, so the item-locked gun that wrote last sets the pattern for the next
@@ -566,7 +567,9 @@ public class SWAS_KeyCollisionFilter : MonoBehaviour
     private void FixedUpdate()
     {
         if (!WeightlessWhenHeld || _phys == null || _rb == null) return;
-        if (_phys.IsHeld && _rb.useGravity) _rb.useGravity = false;
+        if (_phys.IsHeld && _rb.useGravity) { _rb.useGravity = false; _gravityOff = true; }
+        // Only the gravity this script turned off is turned back on when the gun is let go.
+        else if (!_phys.IsHeld && _gravityOff) { _rb.useGravity = true; _gravityOff = false; }
     }
 
     private void Awake()

@@ -70,16 +70,18 @@ public class SWAS_TacticalRevolver : SingleActionRevolver
 
         foreach (FVRFireArmAttachmentMount srcMount in srcMounts)
         {
-            if (srcMount == null || srcMount.AttachmentsList == null || srcMount.AttachmentsList.Count == 0)
-            {
-                continue;
-            }
-
+            // Every mount takes its partner first, an empty one too, so mounts that share a path
+            // stay paired in order.
             FVRFireArmAttachmentMount dstMount = null;
             Queue<FVRFireArmAttachmentMount> candidates;
             if (dstByPath.TryGetValue(PathOf(srcMount.transform, src.transform), out candidates) && candidates.Count > 0)
             {
                 dstMount = candidates.Dequeue();
+            }
+
+            if (srcMount == null || srcMount.AttachmentsList == null || srcMount.AttachmentsList.Count == 0)
+            {
+                continue;
             }
 
             if (dstMount == null)

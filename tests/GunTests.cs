@@ -264,6 +264,10 @@ namespace SWAS.Tests
             gun.m_hand = P.RightHand;
             Engine.Step(Frame);
             Assert.False(rb.useGravity);
+            // Dropped, it falls again.
+            gun.m_hand = null;
+            Engine.Step(Frame);
+            Assert.True(rb.useGravity);
         }
     }
 }

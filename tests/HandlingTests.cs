@@ -60,6 +60,17 @@ namespace SWAS.Tests
             GameObject copy = gun.DuplicateFromSpawnLock(P.RightHand);
             FVRFireArmAttachment a = copy.GetComponent<FVRPhysicalObject>().AttachmentMounts[0].AttachmentsList.Single();
             Assert.Equal(1f, a.transform.lossyScale.x, 4);
+
+            // Mounts at the same path pair in order, an empty one too.
+            var twin = new GameObject("Rail").AddComponent<FVRFireArmAttachmentMount>();
+            twin.transform.SetParent(P.Revolver.transform, false);
+            twin.Parent = twin.MyObject = P.Revolver;
+            P.Revolver.AttachmentMounts.Add(twin);
+            gun = SpawnGun();
+            Mount(P.Adapter, gun.AttachmentMounts[1]);
+            List<FVRFireArmAttachmentMount> mounts = gun.DuplicateFromSpawnLock(P.RightHand).GetComponent<FVRPhysicalObject>().AttachmentMounts;
+            Assert.Empty(mounts[0].AttachmentsList);
+            Assert.Single(mounts[1].AttachmentsList);
         }
 
         [Fact]
