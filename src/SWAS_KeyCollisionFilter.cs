@@ -214,7 +214,7 @@ public class SWAS_KeyCollisionFilter : MonoBehaviour
     /// <summary>
     /// Gets the chambers in hierarchy order the first time they are needed.
     /// </summary>
-    private FistVR.FVRFireArmChamber[] EnsureChambers()
+    private FVRFireArmChamber[] EnsureChambers()
     {
         if (_chambers == null)
         {
@@ -241,7 +241,7 @@ public class SWAS_KeyCollisionFilter : MonoBehaviour
         return _bulletCache;
     }
 
-    private System.Collections.IEnumerator Start()
+    private IEnumerator Start()
     {
         if (PreloadChambers)
         {
@@ -249,7 +249,7 @@ public class SWAS_KeyCollisionFilter : MonoBehaviour
             yield return null;
             yield return null;
 
-            FistVR.FVRFireArmChamber[] chambers = GetComponentsInChildren<FVRFireArmChamber>(true);
+            FVRFireArmChamber[] chambers = GetComponentsInChildren<FVRFireArmChamber>(true);
             // A copy follows the remembered pattern only when it has the same number of chambers
             // and is not item-locked itself; the item-locked gun always loads every empty chamber.
             bool followPattern = _lockedPattern != null &&
@@ -298,7 +298,7 @@ public class SWAS_KeyCollisionFilter : MonoBehaviour
         }
     }
 
-    private System.Collections.IEnumerator LogFinalState(FVRFireArmChamber[] chambers, int[] rank)
+    private IEnumerator LogFinalState(FVRFireArmChamber[] chambers, int[] rank)
     {
         yield return null;
         yield return null;

@@ -66,7 +66,7 @@ public class SWAS_KeyholeImprint : MonoBehaviour
         // later OnDestroy Remove finds nothing to remove.
         while (_live.Count > MaxLive)
         {
-            if (_live[0] != null) UnityEngine.Object.Destroy(_live[0].gameObject);
+            if (_live[0] != null) Destroy(_live[0].gameObject);
             _live.RemoveAt(0);
         }
         return im;
@@ -128,7 +128,7 @@ public class SWAS_KeyholeImprint : MonoBehaviour
         float f = Mathf.Clamp01(_t / Lifetime);
         if (f >= 1f)
         {
-            UnityEngine.Object.Destroy(gameObject);
+            Destroy(gameObject);
             return;
         }
 
@@ -148,6 +148,6 @@ public class SWAS_KeyholeImprint : MonoBehaviour
     private void OnDestroy()
     {
         _live.Remove(this);
-        if (_mesh != null) UnityEngine.Object.Destroy(_mesh);
+        if (_mesh != null) Destroy(_mesh);
     }
 }

@@ -17,7 +17,7 @@ public class SWAS_TrailJitter : MonoBehaviour
     private void Awake()
     {
         // A random seed keeps trails spawned together from wobbling in step.
-        _seed = UnityEngine.Random.value * 100f;
+        _seed = Random.value * 100f;
         if (Trail == null) Trail = GetComponent<TrailRenderer>();
         if (Trail != null) _baseWidth = Trail.widthMultiplier;
     }

@@ -20,8 +20,8 @@ public class KeyRingController : MonoBehaviour
     Vector3[] _swingRestPos;
     HingeJoint[] _hinges;
     bool _frozen;
-    private System.Reflection.FieldInfo _slotField;
-    private System.Reflection.PropertyInfo _slotProp;
+    private FieldInfo _slotField;
+    private PropertyInfo _slotProp;
     private bool _slotLookedUp;
 
     // Only stores the angle currently posed, used to skip setting the

@@ -53,7 +53,7 @@ public class TwoHandStabilizer : MonoBehaviour
         get { return _stab > 0.5f; }
     }
 
-    private TwoHandStabilizer.RestoreHook _hook;
+    private RestoreHook _hook;
 
     private void Awake()
     {
