@@ -456,18 +456,18 @@ public class SWAS_KeyCollisionFilter : MonoBehaviour
             bool ours = hit != null && hit.GetComponentInParent<SWAS_KeyCollisionFilter>() == this;
             if (DebugRescue) Debug.Log("[SWAS] bullet '" + bp.name + "' stopped " + Vector3.Distance(bp.transform.position, mz.position).ToString("F3") + " m from the muzzle by " + (hit != null ? ("'" + hit.name + "' (layer " + hit.gameObject.layer + ", trigger=" + hit.isTrigger + ")") : "nothing") + (ours ? " -> own gun, rescuing" : " -> not this gun, left alone"));
             if (!ours) continue;
-            int rr;
-            _rescued.TryGetValue(bp, out rr);
+            int rescues;
+            _rescued.TryGetValue(bp, out rescues);
             // The cap stops a bullet from being put back in flight forever.
-            if (rr >= MaxRescuesPerBullet) continue;
-            _rescued[bp] = rr + 1;
+            if (rescues >= MaxRescuesPerBullet) continue;
+            _rescued[bp] = rescues + 1;
             Vector3 from = mz.position;
             // A squared length above 0.5 treats m_forward as a usable direction; otherwise the
             // muzzle's forward is used.
-            Vector3 dir2 = (bp.m_forward.sqrMagnitude > 0.5f) ? bp.m_forward.normalized : mz.forward;
+            Vector3 flightDir = (bp.m_forward.sqrMagnitude > 0.5f) ? bp.m_forward.normalized : mz.forward;
             // The bullet restarts 3 cm ahead of the muzzle along the flight direction, at its
             // original muzzle velocity.
-            Rearm(bp, from + dir2 * 0.03f, dir2, bp.m_initialMuzzleVelocity);
+            Rearm(bp, from + flightDir * 0.03f, flightDir, bp.m_initialMuzzleVelocity);
         }
         // Clearing keeps the dictionary small but resets every bullet's frame count, grace frames
         // included.

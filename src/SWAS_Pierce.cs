@@ -155,10 +155,10 @@ public class SWAS_Pierce : MonoBehaviour
             _selfHits++;
             if (DebugLog) Debug.Log("[SWAS] key stopped by its own gun (" + col.name + "), passing through (" + _selfHits + ")");
             Vector3 start = point + dir * 0.1f;
-            RaycastHit oh;
+            RaycastHit gunExit;
             // Casting back from MaxPierceDepth ahead finds the far side. If it misses, the key
             // restarts 10 cm in.
-            if (col.Raycast(new Ray(point + dir * MaxPierceDepth, -dir), out oh, MaxPierceDepth)) start = oh.point;
+            if (col.Raycast(new Ray(point + dir * MaxPierceDepth, -dir), out gunExit, MaxPierceDepth)) start = gunExit.point;
             Resume(start + dir * ExitNudge, dir, _lastVel.magnitude, false);
             return;
         }
@@ -187,20 +187,20 @@ public class SWAS_Pierce : MonoBehaviour
         LeaveImprint(point, normal, dir, col);
 
         float depth = phaseThrough ? WallPierceDepth : MaxPierceDepth;
-        Vector3 start2 = point + dir * (phaseThrough ? WallFallbackAdvance : 0.1f);
-        RaycastHit h2;
-        if (col.Raycast(new Ray(point + dir * depth, -dir), out h2, depth))
+        Vector3 restart = point + dir * (phaseThrough ? WallFallbackAdvance : 0.1f);
+        RaycastHit exitHit;
+        if (col.Raycast(new Ray(point + dir * depth, -dir), out exitHit, depth))
         {
-            start2 = h2.point;
+            restart = exitHit.point;
             if (ImprintOnExit)
             {
-                Vector3 exitNormal = h2.normal;
+                Vector3 exitNormal = exitHit.normal;
                 if (Vector3.Dot(exitNormal, dir) < 0f) exitNormal = -exitNormal;
-                LeaveImprint(start2, exitNormal, dir, col);
+                LeaveImprint(restart, exitNormal, dir, col);
             }
         }
         // Going through a wall costs no damage and does not count as a pierce.
-        Resume(start2 + dir * ExitNudge, dir, _lastVel.magnitude, !phaseThrough);
+        Resume(restart + dir * ExitNudge, dir, _lastVel.magnitude, !phaseThrough);
     }
 
     /// <summary>A key that has gone through walls and is now heading somewhere with nothing on it is despawned.</summary>
