@@ -149,7 +149,7 @@ public class SWAS_Pierce : MonoBehaviour
         // The normal must face back against the flight direction, toward where the key came from.
         if (Vector3.Dot(normal, dir) > 0f) normal = -normal;
 
-        // (a) Stopped by the gun it was just fired from: pass through. No damage multiplier, no range adjust, no pierce count.
+        // Stopped by the gun it was just fired from: pass through. No damage multiplier, no range adjust, no pierce count.
         if (col != null && _selfHits < MaxSelfHits && col.GetComponentInParent<SWAS_KeyCollisionFilter>() != null)
         {
             _selfHits++;
